@@ -28,6 +28,8 @@ namespace MycopunkThrowPreview
         private static bool _available;
 
         internal static bool Aiming => _aiming != null;
+        /// <summary>True when the last predicted arc ends where it hits, which the landing marker shows.</summary>
+        internal static bool HasEnd;
 
         public static void Install(Harmony harmony)
         {
@@ -156,6 +158,7 @@ namespace MycopunkThrowPreview
         private static bool Predict(GrenadeGear grenade, List<Vector3> points)
         {
             points.Clear();
+            HasEnd = false;
 
             var look = PlayerLook.Instance;
             if (look == null)
@@ -244,6 +247,7 @@ namespace MycopunkThrowPreview
                 // Out of bounces: the arc ends at the hit; otherwise bounce and keep flying.
                 if (bounces >= data.maxBounces)
                 {
+                    HasEnd = true;
                     _lastEnd = "hit (" + type + ") at " + hit.point.ToString("F1") + " after " + step + " steps, " + bounces + " bounces";
                     return true;
                 }
