@@ -1,6 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.Reflection;
+using System.Linq;
 using HarmonyLib;
 
 namespace MycopunkShared
@@ -13,15 +12,15 @@ namespace MycopunkShared
         /// </summary>
         public static void PatchTogether(Harmony harmony, params Type[] patchClasses)
         {
-            var patched = new List<MethodInfo>();
+            var before = harmony.GetPatchedMethods().ToList();
             try
             {
                 foreach (var patchClass in patchClasses)
-                    patched.AddRange(harmony.CreateClassProcessor(patchClass).Patch());
+                    harmony.CreateClassProcessor(patchClass).Patch();
             }
             catch
             {
-                foreach (var original in patched)
+                foreach (var original in harmony.GetPatchedMethods().Except(before).ToList())
                     harmony.Unpatch(original, HarmonyPatchType.All, harmony.Id);
                 throw;
             }
