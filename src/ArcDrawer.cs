@@ -91,8 +91,8 @@ namespace MycopunkThrowPreview
             // Along the camera's right axis, so the segment stays horizontal on screen.
             Vector3 across = camera.transform.right * half;
             _markerDot.startWidth = _markerDot.endWidth = dotWidth * 2f;
-            _markerDot.SetPosition(0, end - across * 0.025f);
-            _markerDot.SetPosition(1, end + across * 0.025f);
+            _markerDot.SetPosition(0, end - across);
+            _markerDot.SetPosition(1, end + across);
         }
 
         public void Hide()

@@ -137,6 +137,10 @@ namespace MycopunkThrowPreview.Tests
             AssertNear(PlayerLook.Position + PlayerLook.Rotation * new Vector3(0.05f, -0.25f, 0.03f), Line.GetPosition(0));
             Assert.Equal(0f, End.y, 3);
             Assert.True(Marker.enabled);
+            // The marker spans at least 0.08 to either side, along the camera's right axis.
+            var across = Marker.GetPosition(1) - Marker.GetPosition(0);
+            Assert.True(across.magnitude >= 0.16f, across.ToString());
+            AssertNear(PlayerLook.Instance.transform.right, across.normalized);
 
             Release();
             Assert.False(Line.enabled);
