@@ -81,13 +81,13 @@ namespace MycopunkThrowPreview
 
             // World height of the view at the marker's depth, which keeps the marker's screen size
             // steady: a 60 degree field of view at depth 10 gives about 11.5.
-            float viewDepth = camera.orthographic
+            float viewHeight = camera.orthographic
                 ? camera.orthographicSize * 2f
                 : 2f * depth * Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * 0.5f);
 
             // At that height half is max(0.08, 0.254) = 0.254.
-            float half = Mathf.Max(0.08f, viewDepth * 0.022f);
-            float dotWidth = Mathf.Max(width, viewDepth * 0.004f);
+            float half = Mathf.Max(0.08f, viewHeight * 0.022f);
+            float dotWidth = Mathf.Max(width, viewHeight * 0.004f);
             // Along the camera's right axis, so the segment stays horizontal on screen.
             Vector3 across = camera.transform.right * half;
             _markerDot.startWidth = _markerDot.endWidth = dotWidth * 2f;
