@@ -12,7 +12,7 @@ namespace MycopunkThrowPreview
     {
         private GameObject _root;
         private LineRenderer _line;
-        private LineRenderer _markerDot;   // wider horizontal segment = the landing point
+        private LineRenderer _marker;      // wider horizontal segment = the landing point
         private Material _lineMaterial;    // dashed: _lineMaterial.mainTexture = the line texture
         private Material _markerMaterial;  // solid Texture2D.whiteTexture
         private Texture2D _dashTexture;
@@ -64,14 +64,14 @@ namespace MycopunkThrowPreview
 
             // Set before the early returns below, so an arc without an end never leaves an old
             // marker showing.
-            _markerDot.enabled = hasEnd;
+            _marker.enabled = hasEnd;
             if (!hasEnd) return;
 
             Vector3 end = points[points.Count - 1];
             float depth = camera.WorldToViewportPoint(end).z;
             // A viewport depth of zero or less puts the landing point behind the camera, where the
             // sizing below means nothing.
-            if (depth <= 0f) { _markerDot.enabled = false; return; }
+            if (depth <= 0f) { _marker.enabled = false; return; }
 
             // pull the marker a little toward the camera so the surface it lies on does not cut it
             Vector3 towardCamera = camera.transform.position - end;
@@ -87,18 +87,18 @@ namespace MycopunkThrowPreview
 
             // At that height half is max(0.08, 0.254) = 0.254.
             float half = Mathf.Max(0.08f, viewHeight * 0.022f);
-            float dotWidth = Mathf.Max(width, viewHeight * 0.004f);
+            float markerWidth = Mathf.Max(width, viewHeight * 0.004f);
             // Along the camera's right axis, so the segment stays horizontal on screen.
             Vector3 across = camera.transform.right * half;
-            _markerDot.startWidth = _markerDot.endWidth = dotWidth * 2f;
-            _markerDot.SetPosition(0, end - across);
-            _markerDot.SetPosition(1, end + across);
+            _marker.startWidth = _marker.endWidth = markerWidth * 2f;
+            _marker.SetPosition(0, end - across);
+            _marker.SetPosition(1, end + across);
         }
 
         public void Hide()
         {
             if (_line != null) _line.enabled = false;
-            if (_markerDot != null) _markerDot.enabled = false;
+            if (_marker != null) _marker.enabled = false;
         }
 
         /// <summary>Drop the drawer; it is rebuilt on demand (after a scene change, say).</summary>
@@ -115,7 +115,7 @@ namespace MycopunkThrowPreview
                 Object.Destroy(_dashTexture);
 
             _root = null;
-            _line = _markerDot = null;
+            _line = _marker = null;
             _lineMaterial = _markerMaterial = null;
             _dashTexture = null;
             // Reset so the next draw fills the newly created texture.
@@ -126,7 +126,7 @@ namespace MycopunkThrowPreview
         {
             // Destroyed Unity objects compare equal to null, so renderers lost with a scene
             // rebuild here.
-            if (_line != null && _markerDot != null)
+            if (_line != null && _marker != null)
                 return true;
 
             // The first shader found wins, in this order.
@@ -161,14 +161,14 @@ namespace MycopunkThrowPreview
             Configure(_line, _lineMaterial);
             _line.textureMode = LineTextureMode.Tile;
 
-            var dotObject = new GameObject("Landing marker center") { layer = layer };
-            dotObject.transform.SetParent(_root.transform, false);
-            _markerDot = dotObject.AddComponent<LineRenderer>();
-            Configure(_markerDot, _markerMaterial);
-            _markerDot.positionCount = 2;
-            _markerDot.numCapVertices = 4;
+            var markerObject = new GameObject("Landing marker center") { layer = layer };
+            markerObject.transform.SetParent(_root.transform, false);
+            _marker = markerObject.AddComponent<LineRenderer>();
+            Configure(_marker, _markerMaterial);
+            _marker.positionCount = 2;
+            _marker.numCapVertices = 4;
             // Draws the marker over the line.
-            _markerDot.sortingOrder = 1;
+            _marker.sortingOrder = 1;
 
             return true;
         }
